@@ -317,7 +317,7 @@ namespace Zenmerex.PKCS
 
         public int GetX509Certificate()
         {
-            m_x509Cert = new X509Certificate(m_fileData);
+            m_x509Cert = GetSignerCertificate();
             m_issuer = m_x509Cert.Issuer;
 
             m_commonName = this["CN"];
@@ -390,7 +390,7 @@ namespace Zenmerex.PKCS
             try
             {
                 m_error = "";
-                cert = new X509Certificate2(m_fileData);
+                cert = GetSignerCertificate();
 
                 // date validation
                 if (DateTime.Compare(cert.NotBefore, System.DateTime.Now) > 0)

@@ -174,7 +174,7 @@ namespace Zenmerex.SecureDownloader
                 if (downloadType.Length < 1)
                 {
                     throw new DownloadHandlerException(DownloadHandlerException.Category.FileContentError,
-                        String.Format( "Download type tag [0x{0:X2}] not found.", DownloadHandler.Tags.DownloadType)
+                        String.Format( "Download type tag [0x{0:X2}] not found.", (byte)DownloadHandler.Tags.DownloadType)
                             );
                 }
 
