@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Text;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
@@ -30,6 +31,7 @@ namespace Zenmerex.Tests
         internal static readonly AsymmetricCipherKeyPair SignerKey = NewKey();
         internal static readonly AsymmetricCipherKeyPair OtherKey = NewKey();
 
+        private const string RootName = "CN=Test Root,O=Zenmerex Test,C=DE";
         internal static readonly byte[] Content = Encoding.ASCII.GetBytes(new string('F', 300) + "irmware");
 
         private static AsymmetricCipherKeyPair NewKey()
@@ -39,7 +41,7 @@ namespace Zenmerex.Tests
             return generator.GenerateKeyPair();
         }
 
-        internal static X509Certificate Certificate(string subject, string issuer, AsymmetricKeyParameter publicKey,
+        private static X509Certificate Certificate(string subject, string issuer, AsymmetricKeyParameter publicKey,
             AsymmetricKeyParameter issuerKey, DateTime notAfter)
         {
             X509V1CertificateGenerator generator = new X509V1CertificateGenerator();
@@ -58,7 +60,7 @@ namespace Zenmerex.Tests
             byte[][] fields = { new byte[] { 0x01 }, Encoding.ASCII.GetBytes(name), Encoding.ASCII.GetBytes(version),
                 new byte[] { 0x00 }, downloadType ?? new byte[] { 0x01 }, platforms ?? new byte[] { 0x01, 0x02, 0x03 } };
             byte[] tags = { 0x01, 0x02, 0x03, 0x06, 0x07, 0x08 };
-            System.Collections.Generic.List<byte> block = new System.Collections.Generic.List<byte>();
+            List<byte> block = new List<byte>();
 
             for (int i = 0; i < tags.Length; i++)
             {
@@ -69,8 +71,6 @@ namespace Zenmerex.Tests
 
             return block.ToArray();
         }
-
-        internal static readonly string RootName = "CN=Test Root,O=Zenmerex Test,C=DE";
 
         /// <summary>
         /// A signed package; signerIssuerKey certifies the signer (the root's by default), and
