@@ -53,7 +53,7 @@ namespace Zenmerex.PKCS
                     return false;
                 }
 
-                signer = GetFirstSigner();
+                signer = GetFirstSigner(signedData);
 
                 if (signer.Version != PKCS7.SD_signerVersion)
                 {
@@ -149,7 +149,7 @@ namespace Zenmerex.PKCS
          */
         public bool GetInitBlock(ref byte[] initBlock)
         {
-            SignerInformation signer = GetFirstSigner();
+            SignerInformation signer = GetFirstSigner(new CmsSignedData(m_fileData));
             Asn1Set unsignedAttributes = null;
 
             if (signer != null)
@@ -176,7 +176,7 @@ namespace Zenmerex.PKCS
         {
             if (signer == null)
             {
-                signer = GetFirstSigner();
+                signer = GetFirstSigner(new CmsSignedData(m_fileData));
             }
 
             if ((signer == null) || (signer.SignedAttributes == null))
@@ -188,9 +188,9 @@ namespace Zenmerex.PKCS
             return true;
         }
 
-        private SignerInformation GetFirstSigner()
+        private static SignerInformation GetFirstSigner(CmsSignedData signedData)
         {
-            foreach (SignerInformation signer in new CmsSignedData(m_fileData).GetSignerInfos().GetSigners())
+            foreach (SignerInformation signer in signedData.GetSignerInfos().GetSigners())
             {
                 return signer;
             }
