@@ -5,7 +5,6 @@
 // secure-load command with it instead of loading.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography;
