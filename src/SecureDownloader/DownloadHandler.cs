@@ -83,10 +83,12 @@ namespace Zenmerex.SecureDownloader
         public static DownloadHandler CreateFromURL(string strURL)
         {
             WebClient webClient = null;
+            byte[] downloadBuffer = null;
 
-            webClient = new WebClient();
-
-            byte[] downloadBuffer = webClient.DownloadData(strURL);
+            using (webClient = new WebClient())
+            {
+                downloadBuffer = webClient.DownloadData(strURL);
+            }
 
             DownloadHandler downloadHandler = DownloadHandler.CreateFromBuffer(downloadBuffer);
 
