@@ -171,7 +171,7 @@ namespace Zenmerex.SecureDownloader
 
                 GetOSAndPlatform(ref osVersion, ref platformID);
 
-                downloadType = (byte[])m_initBlockTlv[(byte)Tags.DownloadType];
+                downloadType = m_initBlockTlv.ContainsKey((byte)Tags.DownloadType) ? (byte[])m_initBlockTlv[(byte)Tags.DownloadType] : new byte[0];
 
                 if (downloadType.Length < 1)
                 {
