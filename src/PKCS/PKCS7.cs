@@ -159,14 +159,15 @@ namespace Zenmerex.PKCS
                 else
                 {
 
-                    if (m_issuer.IndexOf(element, 0) < 0)
+                    // an element starts the issuer or follows a space (after ',' or '+'), so "C=" is not found inside "DC="
+                    if ((" " + m_issuer).IndexOf(" " + element, 0) < 0)
                     {
                         sub = "";
                     }
                     else
                     {
 
-                        istart = m_issuer.IndexOf(element, 0);
+                        istart = (" " + m_issuer).IndexOf(" " + element, 0);
                         int iend;
 
                         if (m_issuer.IndexOf(",", istart + 1) < 0)
