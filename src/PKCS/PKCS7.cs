@@ -92,14 +92,10 @@ namespace Zenmerex.PKCS
             List<byte> readData = null;
             BinaryReader reader = null;
 
-            readData = null;
-            buffer = null;
-
             try
             {
                 reader = new BinaryReader(stream);
                 readData = new List<byte>(32768);
-                buffer = null;
 
                 do
                 {
@@ -191,8 +187,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String name = m_commonName;
-                return name;
+                return m_commonName;
             }
         }
 
@@ -200,8 +195,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String name = m_organization;
-                return name;
+                return m_organization;
             }
 
         }
@@ -210,8 +204,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String unit = m_organizationUnit;
-                return unit;
+                return m_organizationUnit;
             }
         }
 
@@ -219,8 +212,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String code = m_countryCode;
-                return code;
+                return m_countryCode;
             }
         }
 
@@ -228,8 +220,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String localiti = m_location;
-                return localiti;
+                return m_location;
             }
         }
 
@@ -237,8 +228,7 @@ namespace Zenmerex.PKCS
         {
             get
             {
-                String error = m_error;
-                return error;
+                return m_error;
             }
         }
         /**
@@ -253,10 +243,6 @@ namespace Zenmerex.PKCS
             int result;
             CmsSignedData signedData = null;
             SignerInformationStore signersStore = null;
-
-            signersStore = null;
-            System.Collections.IEnumerator _enum = null;
-            SignerInformation signer = null;
          
             if ((m_fileData == null) || (m_fileData.Length == 0))
             {
@@ -267,25 +253,10 @@ namespace Zenmerex.PKCS
                 signedData = new CmsSignedData(m_fileData);
                 signersStore = signedData.GetSignerInfos();
  
-                _enum = signersStore.GetSigners().GetEnumerator();
-
-                try
+                foreach (SignerInformation signer in signersStore.GetSigners())
                 {
-                    if (_enum.MoveNext())
-                    {
-                        signer = (SignerInformation)_enum.Current;
-
-                        signedArray = signer.GetSignature();
-                    }
-                }
-                finally
-                {
-                    IDisposable disposable = _enum as IDisposable;
-
-                    if (disposable != null)
-                    {
-                        disposable.Dispose();
-                    }
+                    signedArray = signer.GetSignature();
+                    break;
                 }
 
                 result = 0;
@@ -327,8 +298,7 @@ namespace Zenmerex.PKCS
             m_organization = this["O"];
             m_organizationUnit = this["OU"];
 
-            int result = 0;
-            return result;
+            return 0;
         }
 
         public int GetCertificationCollection()
