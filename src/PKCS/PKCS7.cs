@@ -22,7 +22,7 @@ namespace Zenmerex.PKCS
         string m_error;
         
      
-        X509Certificate2Collection m_x509CertCollection;                       // combine intcermediate certifiacate and own cert into a collection     
+        X509Certificate2Collection m_x509CertCollection;                       // combine intermediate certificates and own cert into a collection     
         
         public static int SD_pkcs7Version;
         public static String SD_dataContentType;
@@ -331,14 +331,14 @@ namespace Zenmerex.PKCS
         {
             Org.BouncyCastle.X509.X509Certificate cert;
             bool blnRet;
-            Org.BouncyCastle.X509.X509CertificateParser objparsx509CERT = null;
+            Org.BouncyCastle.X509.X509CertificateParser certParser = null;
 
             cert = null;
 
             try
             {
-                objparsx509CERT = new Org.BouncyCastle.X509.X509CertificateParser();
-                cert = objparsx509CERT.ReadCertificate(m_x509CertCollection[iIndexCollection].RawData);
+                certParser = new Org.BouncyCastle.X509.X509CertificateParser();
+                cert = certParser.ReadCertificate(m_x509CertCollection[iIndexCollection].RawData);
 
                 aCertification = cert.GetTbsCertificate();
                 aSignature = cert.GetSignature();
@@ -355,8 +355,8 @@ namespace Zenmerex.PKCS
         public bool VerifyX509Structure()
         {
             X509Certificate2 cert = null;
-            byte[] pubicKey = null;
-            String pubicExponent = null;
+            byte[] publicKey = null;
+            String publicExponent = null;
 
             try
             {
@@ -377,7 +377,7 @@ namespace Zenmerex.PKCS
                 }
 
                 // validate version
-                if (cert.Version != 1)
+                if (cert.Version != PKCS7.X509Version)
                 {
                     m_error = "The X509 version is incorrect.";
                     return false;
@@ -423,25 +423,25 @@ namespace Zenmerex.PKCS
                     return false;
                 }
 
-                if (cert.PublicKey.Key.KeySize != 2048)
+                if (cert.PublicKey.Key.KeySize != PKCS7.X509SubjectPublicKeyLength)
                 {
                     m_error = "The X509 subject public key length is incorrect.";
                     return false;
                 }
 
-                pubicKey = cert.PublicKey.EncodedKeyValue.RawData;
-                pubicExponent =   "0x" + String.Format("{0:X1}", pubicKey[267]) +
-                                         String.Format("{0:X2}", pubicKey[268]) +
-                                         String.Format("{0:X2}", pubicKey[269]);
+                publicKey = cert.PublicKey.EncodedKeyValue.RawData;
+                publicExponent =  "0x" + String.Format("{0:X1}", publicKey[267]) +
+                                         String.Format("{0:X2}", publicKey[268]) +
+                                         String.Format("{0:X2}", publicKey[269]);
 
-                if (pubicExponent != PKCS7.X509PublicExponent)
+                if (publicExponent != PKCS7.X509PublicExponent)
                 {
                     m_error = "Wrong X509 Public Exponent.";
                     return false;
                 }
 
 
-                return true; ;
+                return true;
             }
             catch (Exception)
             {
@@ -453,21 +453,20 @@ namespace Zenmerex.PKCS
         public bool VerifyX509Chain()
         {
             X509Certificate2Collection collection = null;
-            RSAPKCS1SignatureDeformatter deformator;
+            RSAPKCS1SignatureDeformatter deformatter;
             Org.BouncyCastle.X509.X509Certificate cert;
             byte[] tbsCerts;
             byte[] certDigests;
             byte[] hashvalue;
             byte[] signature;
-            SHA1 SHA1Hashstring = null;
-            Org.BouncyCastle.X509.X509CertificateParser objparsx509CERT;
+            SHA1 sha1 = null;
+            Org.BouncyCastle.X509.X509CertificateParser certParser;
             int i, j;
-            Exception ex = null;
 
             hashvalue = null;
             signature = null;
-            deformator = null;
-            objparsx509CERT = null;
+            deformatter = null;
+            certParser = null;
             cert = null;
             tbsCerts = null;
             certDigests = null;
@@ -485,42 +484,42 @@ namespace Zenmerex.PKCS
                 }
 
                 // verify the checksum using the public key in asn.1 pksc#7 content
-                SHA1Hashstring = new SHA1CryptoServiceProvider();
+                sha1 = new SHA1CryptoServiceProvider();
                 certDigests = new byte[128];
                 if (GetSetOfDigests(ref certDigests, null) == false)
                 {
                     m_error = "Failed to get SetOfDigests.";
                     return false;
                 }
-                hashvalue = SHA1Hashstring.ComputeHash(certDigests);
+                hashvalue = sha1.ComputeHash(certDigests);
 
                 // get the signature
                 GetSignature(ref signature);
                 //verify the signature using the innermost certificate's public key
-                i = (int)(collection.Count - 1);
-                deformator = new RSAPKCS1SignatureDeformatter(collection[i].PublicKey.Key);
-                deformator.SetHashAlgorithm("SHA1");
-                deformator.SetKey(collection[i].PublicKey.Key);
-                if (deformator.VerifySignature(hashvalue, signature) == false)
+                i = collection.Count - 1;
+                deformatter = new RSAPKCS1SignatureDeformatter(collection[i].PublicKey.Key);
+                deformatter.SetHashAlgorithm("SHA1");
+                deformatter.SetKey(collection[i].PublicKey.Key);
+                if (deformatter.VerifySignature(hashvalue, signature) == false)
                 {
                     m_error = "Verification of code with signing public key failed.";
                     return false;
                 }
 
                 // verify the intermediate certificates
-                objparsx509CERT = new Org.BouncyCastle.X509.X509CertificateParser();
+                certParser = new Org.BouncyCastle.X509.X509CertificateParser();
                 if (collection.Count >= 2)
                 {
-                    for (j = (int)(collection.Count - 1); j >= 1; j--)
+                    for (j = collection.Count - 1; j >= 1; j--)
                     {
-                        cert = objparsx509CERT.ReadCertificate(collection[j].RawData);
+                        cert = certParser.ReadCertificate(collection[j].RawData);
                         tbsCerts = cert.GetTbsCertificate();
-                        hashvalue = SHA1Hashstring.ComputeHash(tbsCerts);
+                        hashvalue = sha1.ComputeHash(tbsCerts);
                         signature = cert.GetSignature();
-                        deformator = new RSAPKCS1SignatureDeformatter(collection[j - 1].PublicKey.Key);
-                        deformator.SetHashAlgorithm("SHA1");
-                        deformator.SetKey(collection[j - 1].PublicKey.Key);
-                        if (deformator.VerifySignature(hashvalue, signature) == false)
+                        deformatter = new RSAPKCS1SignatureDeformatter(collection[j - 1].PublicKey.Key);
+                        deformatter.SetHashAlgorithm("SHA1");
+                        deformatter.SetKey(collection[j - 1].PublicKey.Key);
+                        if (deformatter.VerifySignature(hashvalue, signature) == false)
                         {
                             m_error = "Verify signature failed.(verification of intermediate certificate)";
                             return false;
@@ -530,14 +529,14 @@ namespace Zenmerex.PKCS
 
                 // verify the cert which signs the signed cert digests using the public
                 // key in the innermost certificate
-                cert = objparsx509CERT.ReadCertificate(collection[0].RawData);
+                cert = certParser.ReadCertificate(collection[0].RawData);
                 tbsCerts = cert.GetTbsCertificate();
-                hashvalue = SHA1Hashstring.ComputeHash(tbsCerts);
+                hashvalue = sha1.ComputeHash(tbsCerts);
                 signature = cert.GetSignature();
-                deformator = new RSAPKCS1SignatureDeformatter(collection[0].PublicKey.Key);
-                deformator.SetHashAlgorithm("SHA1");
-                deformator.SetKey(collection[0].PublicKey.Key);
-                if (deformator.VerifySignature(hashvalue, signature) == false)
+                deformatter = new RSAPKCS1SignatureDeformatter(collection[0].PublicKey.Key);
+                deformatter.SetHashAlgorithm("SHA1");
+                deformatter.SetKey(collection[0].PublicKey.Key);
+                if (deformatter.VerifySignature(hashvalue, signature) == false)
                 {
                     m_error = "Verify signature failed.(verification of own certificate)";
                     return false;
@@ -547,8 +546,7 @@ namespace Zenmerex.PKCS
             }
             catch (Exception e)
             {
-                ex = e;
-                m_error = ex.Message;
+                m_error = e.Message;
                 return false;
             }
         }
