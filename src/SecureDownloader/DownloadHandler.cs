@@ -53,52 +53,45 @@ namespace Zenmerex.SecureDownloader
 
         public static DownloadHandler CreateFromFile(string strFileName)
         {
-            PKCS7 objpkcs7file = null;
-            Exception ex = null;
+            PKCS7 pkcs7File = null;
 
             try
             {
-                objpkcs7file = new PKCS7(strFileName);
+                pkcs7File = new PKCS7(strFileName);
 
-                if (!String.IsNullOrEmpty(objpkcs7file.Error))
+                if (!String.IsNullOrEmpty(pkcs7File.Error))
                 {
-                    throw new Exception(objpkcs7file.Error);
+                    throw new Exception(pkcs7File.Error);
                 }
 
-                return new DownloadHandler(objpkcs7file);
+                return new DownloadHandler(pkcs7File);
             }
             catch (DownloadHandlerException)
             {
                 throw;
             }
-            catch (Exception ge)
+            catch (Exception e)
             {
-                ex = ge;
-
                 throw new DownloadHandlerException(DownloadHandlerException.Category.FileReadError,
-                                                       ex.Message);
+                                                       e.Message);
             }
         }
 
         public static DownloadHandler CreateFromURL(string strURL)
         {
-            WebClient webClient = null;
             byte[] downloadBuffer = null;
 
-            using (webClient = new WebClient())
+            using (WebClient webClient = new WebClient())
             {
                 downloadBuffer = webClient.DownloadData(strURL);
             }
 
-            DownloadHandler downloadHandler = DownloadHandler.CreateFromBuffer(downloadBuffer);
-
-            return downloadHandler;
+            return CreateFromBuffer(downloadBuffer);
         }
 
         public static DownloadHandler CreateFromStream(Stream stream)
         {
             PKCS7 pkcs7File = null;
-            Exception exception = null;
 
             try
             {
@@ -115,27 +108,24 @@ namespace Zenmerex.SecureDownloader
             }
             catch (Exception e)
             {
-                exception = e;
-
-                throw new DownloadHandlerException(DownloadHandlerException.Category.FileReadError, exception.Message);
+                throw new DownloadHandlerException(DownloadHandlerException.Category.FileReadError, e.Message);
             }
         }
 
         public static DownloadHandler CreateFromBuffer(byte[] buffer)
         {
-            PKCS7 Pkcs7File = null;
-            Exception exception = null;
+            PKCS7 pkcs7File = null;
 
             try
             {
-                Pkcs7File = new PKCS7(buffer);
+                pkcs7File = new PKCS7(buffer);
 
-                if (!String.IsNullOrEmpty(Pkcs7File.Error))
+                if (!String.IsNullOrEmpty(pkcs7File.Error))
                 {
-                    throw new Exception(Pkcs7File.Error);
+                    throw new Exception(pkcs7File.Error);
                 }
 
-                return new DownloadHandler(Pkcs7File);
+                return new DownloadHandler(pkcs7File);
             }
             catch (DownloadHandlerException)
             {
@@ -143,9 +133,7 @@ namespace Zenmerex.SecureDownloader
             }
             catch (Exception e)
             {
-                exception = e;
-
-                throw new DownloadHandlerException(DownloadHandlerException.Category.FileReadError, exception.Message);
+                throw new DownloadHandlerException(DownloadHandlerException.Category.FileReadError, e.Message);
             }
         }
 
@@ -155,13 +143,7 @@ namespace Zenmerex.SecureDownloader
             ushort osVersion = 0;
             byte[] downloadType = null;
             bool platformSupported;
-            Exception exception = null;
             byte[] platformIDList = null;          
-
-
-            platformIDList = null;
-            downloadType = null;
-            exception = null;
 
             try
             {
@@ -171,23 +153,23 @@ namespace Zenmerex.SecureDownloader
 
                 GetOSAndPlatform(ref osVersion, ref platformID);
 
-                downloadType = m_initBlockTlv.ContainsKey((byte)Tags.DownloadType) ? (byte[])m_initBlockTlv[(byte)Tags.DownloadType] : new byte[0];
+                downloadType = m_initBlockTlv.ContainsKey((byte)Tags.DownloadType) ? m_initBlockTlv[(byte)Tags.DownloadType] : new byte[0];
 
                 if (downloadType.Length < 1)
                 {
                     throw new DownloadHandlerException(DownloadHandlerException.Category.FileContentError,
-                        String.Format( "Download type tag [0x{0:X2}] not found.", (byte)DownloadHandler.Tags.DownloadType)
+                        String.Format( "Download type tag [0x{0:X2}] not found.", (byte)Tags.DownloadType)
                             );
                 }
 
-                if ((downloadType[0] == 0) && (ushort.Parse(Encoding.ASCII.GetString((byte[])m_initBlockTlv[(byte)Tags.Version])) == osVersion))
+                if ((downloadType[0] == 0) && (ushort.Parse(Encoding.ASCII.GetString(m_initBlockTlv[(byte)Tags.Version])) == osVersion))
                 {
                     throw new DownloadHandlerException(DownloadHandlerException.Category.SameOSVersionInfo, "OS already up-to-date.");
                 }
 
                 if (m_initBlockTlv.ContainsKey((byte)Tags.PlatformID))
                 {
-                    platformIDList = (byte[])m_initBlockTlv[(byte)Tags.PlatformID];
+                    platformIDList = m_initBlockTlv[(byte)Tags.PlatformID];
                     platformSupported = false;
 
                     foreach (byte p in platformIDList)
@@ -203,7 +185,7 @@ namespace Zenmerex.SecureDownloader
                     if (!platformSupported)
                     {
                         throw new DownloadHandlerException(DownloadHandlerException.Category.FileCompatibilityError, String.Format("Reader platform not supported by '{0}'",
-                                   Encoding.ASCII.GetString((byte[])m_initBlockTlv[(byte)Tags.Name])));
+                                   Encoding.ASCII.GetString(m_initBlockTlv[(byte)Tags.Name])));
                     }
                 }
                 else
@@ -217,9 +199,7 @@ namespace Zenmerex.SecureDownloader
             }
             catch (Exception e)
             {
-                exception = e;
-
-                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, exception.Message);
+                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, e.Message);
             }
         }
 
