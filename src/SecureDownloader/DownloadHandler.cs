@@ -1,11 +1,9 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
 using System;
 using Zenmerex.PKCS;
-using System.Runtime.InteropServices;
 
 namespace Zenmerex.SecureDownloader
 {
@@ -231,13 +229,13 @@ namespace Zenmerex.SecureDownloader
                         "Feature list not supported by reader.");
                 }
 
-                if (!m_featureList.ContainsKey((byte)0x83))
+                if (!m_featureList.ContainsKey(0x83))
                 {
                     throw new DownloadHandlerException(DownloadHandlerException.Category.ReaderFirmwareError, 
                         "Secure download [tag 0x83] not supported by reader.");
                 }
 
-                if (!m_featureList.ContainsKey((byte)0x80))
+                if (!m_featureList.ContainsKey(0x80))
                 {
                     throw new DownloadHandlerException(DownloadHandlerException.Category.ReaderFirmwareError, 
                         "Reader Properties [tag 0x80] not supported by reader.");
@@ -264,7 +262,7 @@ namespace Zenmerex.SecureDownloader
             apdu[0] = 0xF1;
             apdu[1] = 0x95;
             apdu[2] = 0xF7;
-            apdu[3] = m_featureList[(byte)0x80][0];
+            apdu[3] = m_featureList[0x80][0];
             apdu[4] = 0x00; 
 
             status = TransmitCommand(apdu, ref apduResponse);
@@ -272,7 +270,7 @@ namespace Zenmerex.SecureDownloader
             if (status == 0x9000)
             {
 
-                properties = (byte[])TLV.GetTLVDictionary(apduResponse)[(byte)0x09];
+                properties = TLV.GetTLVDictionary(apduResponse)[0x09];
                 osVersion = ushort.Parse(String.Format("{0:X}", properties[1]));
                 platformID = properties[0];
             }
@@ -367,90 +365,70 @@ namespace Zenmerex.SecureDownloader
 
         private void LoadSignature(byte[] signature)
         {
-            DownloadHandlerException downloadException = null;
-            Exception exception = null;
-
             try
             {
-                LoadSequence((byte)DownloadHandler.Tags.Signature, (byte)DownloadHandler.Tags.SignatureComplete, signature);
+                LoadSequence((byte)Tags.Signature, (byte)Tags.SignatureComplete, signature);
             }
             catch (DownloadHandlerException e)
             {
-                downloadException = e;
-                throw new DownloadHandlerException(downloadException.ErrorCategory_int,
-                                             String.Format( "Failed to load signature: {0}", downloadException.Message));
+                throw new DownloadHandlerException(e.ErrorCategory_int,
+                                             String.Format( "Failed to load signature: {0}", e.Message));
             }
             catch (Exception e)
             {
-                exception = e;
                 throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError,
-                                              string.Format("Failed to load signature: {0}", exception.Message));
+                                              string.Format("Failed to load signature: {0}", e.Message));
             }
         }
 
         private void LoadCertificate(byte[] certificate)
         {
-            DownloadHandlerException downloadException = null;
-            Exception exception = null;
-
             try
             {
                 LoadSequence((byte)Tags.Certificate, (byte)Tags.CertificateComplete, certificate);
             }
             catch (DownloadHandlerException e)
             {
-                downloadException = e;
-                throw new DownloadHandlerException(downloadException.ErrorCategory_int, String.Format("Failed to load certificate: {0}", downloadException.Message));
+                throw new DownloadHandlerException(e.ErrorCategory_int, String.Format("Failed to load certificate: {0}", e.Message));
             }
             catch (Exception e)
             {
-                exception = e;
-                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load certificate: {0}", exception.Message));
+                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load certificate: {0}", e.Message));
 
             }
         }
 
         private void LoadSetOfDigests(byte[] setOfDigests)
         {
-            DownloadHandlerException downloadException = null;
-            Exception exception = null;
-
             try
             {
                 LoadSequence((byte)Tags.SetOfDigests, (byte)Tags.SetOfDigestsComplete, setOfDigests);
             }
             catch (DownloadHandlerException e)
             {
-                downloadException = e;
-                throw new DownloadHandlerException(downloadException.ErrorCategory_int, String.Format("Failed to load digests: {0}", downloadException.Message));
+                throw new DownloadHandlerException(e.ErrorCategory_int, String.Format("Failed to load digests: {0}", e.Message));
             }
             catch (Exception e)
             {
-                exception = e;
-                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load digests: {0}", exception.Message));
+                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load digests: {0}", e.Message));
 
             }
         }
 
         private void UploadContent(byte[] content)
         {
-            DownloadHandlerException downloadException = null;
-            Exception exception = null;
-
             try
             {
                 LoadSequence((byte)Tags.Download, (byte)Tags.DownloadComplete, content);
             }
             catch (DownloadHandlerException e)
             {
-                downloadException = e;
-                throw new DownloadHandlerException(downloadException.ErrorCategory_int, String.Format("Failed to load content: {0}", downloadException.Message));
+                throw new DownloadHandlerException(e.ErrorCategory_int, String.Format("Failed to load content: {0}", e.Message));
 
             }
             catch (Exception e)
             {
-                exception = e;
-                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load content: {0}", exception.Message));
+                throw new DownloadHandlerException(DownloadHandlerException.Category.UnspecifiedError, String.Format("Failed to load content: {0}", e.Message));
             }
         }
 
@@ -468,8 +446,8 @@ namespace Zenmerex.SecureDownloader
             {
                 apdu = new List<byte>(135);
 
-                apdu.Add((byte)startTag);
-                apdu.Add((byte)0);
+                apdu.Add(startTag);
+                apdu.Add(0);
                 byte len = (byte)AddALDC(apdu, (ushort)sequenceNumber, block);
                 apdu[1] = len;
                  
@@ -478,7 +456,7 @@ namespace Zenmerex.SecureDownloader
 
             completionData = new byte[2];
 
-            completionData[0] = (byte)endTag;
+            completionData[0] = endTag;
             completionData[1] = 0x00;
 
             SendSecureLoadAPDU(completionData);
@@ -488,26 +466,24 @@ namespace Zenmerex.SecureDownloader
         {
             String errorMessage;
             List<byte> apdu = null;
-            int status, a;
-            byte[] protocol = null;
+            int status;
+            byte[] response = null;
 
            
             errorMessage = null;
             apdu = new List<byte>(dataField.Length + 5);
-            protocol = new byte[2];
+            response = new byte[2];
 
 
-            errorMessage = null;
             apdu.Add(0xF1);
             apdu.Add(0x95);
             apdu.Add(0xF7);
-            apdu.Add(m_featureList[(byte)0x83][0]);
+            apdu.Add(m_featureList[0x83][0]);
             apdu.Add((byte)dataField.Length);
             apdu.AddRange(dataField);
 
-            a = TransmitCommand(apdu.ToArray(), ref  protocol);
+            status = TransmitCommand(apdu.ToArray(), ref response);
 
-            status = a;
             switch (status)
             {
                 case 0x9000:
@@ -540,7 +516,7 @@ namespace Zenmerex.SecureDownloader
                     errorMessage = "Load Error : Required data field is not present.";
                     break;
                 default:
-                    errorMessage = String.Format("Load Error : Unknown status {0:X4}.", a);
+                    errorMessage = String.Format("Load Error : Unknown status {0:X4}.", status);
                     break;
             }
 
@@ -551,8 +527,6 @@ namespace Zenmerex.SecureDownloader
         private byte[] GetBlock(int sequenceNumber, byte[] data)
         {
             byte[] block = null;
-
-            block = null;
 
             int start = sequenceNumber * 128;
             int length = data.Length - start > 128 ? 128 : data.Length - start;
@@ -570,7 +544,7 @@ namespace Zenmerex.SecureDownloader
         private int AddALDC(List<byte> target, ushort sequenceNumber, byte[] data)
         {
             int crc;
-            int copyindex, index, i;
+            int nibbleIndex, i;
             int previous = target.Count;
    
             crc = 0;
@@ -580,15 +554,15 @@ namespace Zenmerex.SecureDownloader
             target.Add((byte)data.Length);
             target.AddRange(data);
 
-            for (copyindex = previous * 2; copyindex < target.Count * 2; copyindex++)
+            for (nibbleIndex = previous * 2; nibbleIndex < target.Count * 2; nibbleIndex++)
             {
-                if ((copyindex & 0x01) != 0)
+                if ((nibbleIndex & 0x01) != 0)
                 {
-                    crc ^= target[copyindex / 2] & 0x0F;
+                    crc ^= target[nibbleIndex / 2] & 0x0F;
                 }
                 else
                 {
-                    crc ^= ((target[copyindex / 2] >> 4) & 0x0F);
+                    crc ^= ((target[nibbleIndex / 2] >> 4) & 0x0F);
                 }
 
                 for (i = 0; i < 4; i++)
@@ -607,8 +581,7 @@ namespace Zenmerex.SecureDownloader
             target.Add((byte)(crc & 0xFF));
             target.Add((byte)((crc >> 8) & 0x0F));
 
-            index = target.Count - previous;
-            return index;
+            return target.Count - previous;
         }
 
         private enum Tags
