@@ -30,14 +30,12 @@ namespace Zenmerex.SecureDownloader
         {
             TLV[] tlvArray = null;
             Dictionary<byte, byte[]> tlvDict = null;
-            TLV tlv;
 
             tlvArray = GetTLVArray(data);
 
             tlvDict = new Dictionary<byte, byte[]>();
-            foreach (TLV t in tlvArray)
+            foreach (TLV tlv in tlvArray)
             {
-                tlv = t;
                 // A repeated tag throws, since Add rejects duplicate keys.
                 tlvDict.Add(tlv.Tag, tlv.Value);
             }
@@ -71,10 +69,10 @@ namespace Zenmerex.SecureDownloader
             offset = offset + 1;
 
             // The length is a single unsigned byte, so a value holds at most 255 bytes.
-            int lenth = (byte) data[offset];
+            int length = data[offset];
             offset = offset + 1;
 
-            m_value = new byte[lenth];
+            m_value = new byte[length];
             Array.Copy(data, offset, m_value, 0, m_value.Length);
             offset = offset + m_value.Length;
         }
